@@ -350,6 +350,21 @@ internal partial class CSEListViewIntSorter : CSEListViewSorter, System.Collecti
             base() {
         this.Hex = false;
     }
+    
+    /// <summary>
+    /// Read as 64-bit, so form IDs at or above 80000000 order after the lower ones.
+    /// </summary>
+    public virtual int Compare(object X, object Y) {
+        int Result = -1;
+        int Base = (this.Hex ? 16 : 10);
+        
+        Result = Convert.ToInt64(((ListViewItem)(X)).SubItems[this._Column].Text, Base).CompareTo(Convert.ToInt64(((ListViewItem)(Y)).SubItems[this._Column].Text, Base));
+        if ((this._Order == SortOrder.Descending)) {
+            Result = (Result * -1);
+        }
+        
+        return Result;
+    }
 }
 
 internal class CSEListViewImgSorter : CSEListViewSorter, System.Collections.IComparer {
@@ -460,6 +475,17 @@ internal partial class ImageResourceManager {
     /// </summary>
     public void SetupImageForToolStripButton(ToolStripButton Control) {
         Control.Image = this.CreateImageFromResource(Control.Name);
+    }
+
+    public System.Drawing.Image CreateImageFromResource(string ResourceIdentifier) {
+        System.Drawing.Image Result = null;
+        try {
+            Result = (this.Manager.GetObject(ResourceIdentifier) as System.Drawing.Image);
+        }
+        catch (MissingManifestResourceException) {
+            Result = null;
+        }
+        return Result;
     }
 }
 
