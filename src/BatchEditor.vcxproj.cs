@@ -42,6 +42,7 @@ internal class GlobalFunctions {
         
         Temp = new CStringWrapper(ref Message);
         GlobalFunctions._D_PRINT(Source, Temp.String());
+        Temp.Dispose();
     }
     
     /// <summary>
