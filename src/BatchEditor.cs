@@ -24,8 +24,6 @@ internal class GlobalFunctions {
     /// </summary>
     internal static ListViewItem GetListViewSelectedItem(ref ListView Source) {
         ListViewItem Result = null;
-        
-        Result = null;
         if ((Source.SelectedItems.Count != 0)) {
             Result = Source.SelectedItems[0];
         }
@@ -38,9 +36,7 @@ internal class GlobalFunctions {
     /// pointer. Characters outside the current code page are converted lossily.
     /// </summary>
     unsafe internal static void DebugDump(byte Source, ref string Message) {
-        CStringWrapper Temp = null;
-        
-        Temp = new CStringWrapper(ref Message);
+        CStringWrapper Temp = new CStringWrapper(ref Message);
         GlobalFunctions._D_PRINT(Source, Temp.String());
         Temp.Dispose();
     }
@@ -51,12 +47,10 @@ internal class GlobalFunctions {
     /// </summary>
     unsafe internal static void ToggleFlag(uint* Flag, uint Mask, [MarshalAs(UnmanagedType.U1)] bool State) {
         if (State) {
-            (*((int*)(Flag))) = ((*((int*)(Flag))) 
-                        | ((int)(Mask)));
+            (*Flag) = ((*Flag) | Mask);
         }
         else {
-            (*((int*)(Flag))) = ((*((int*)(Flag))) 
-                        & (~(((int)(Mask)))));
+            (*Flag) = ((*Flag) & (~Mask));
         }
     }
     
@@ -65,35 +59,35 @@ internal class GlobalFunctions {
     /// sibling methods differ only in the channel byte.
     /// </summary>
     internal static void DebugPrintChannel4(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
-        if ((Achtung == true)) {
+        if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(4, ref Message);
     }
     
     internal static void DebugPrintChannel3(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
-        if ((Achtung == true)) {
+        if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(3, ref Message);
     }
     
     internal static void DebugPrintChannel2(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
-        if ((Achtung == true)) {
+        if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(2, ref Message);
     }
     
     internal static void DebugPrintChannel5(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
-        if ((Achtung == true)) {
+        if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(5, ref Message);
     }
     
     internal static void DebugPrintChannel6(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
-        if ((Achtung == true)) {
+        if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(6, ref Message);
@@ -410,8 +404,7 @@ internal class CStringWrapper : IDisposable {
 
     public unsafe CStringWrapper(ref string Source) {
         // A null Source yields a zero handle, so String() then returns a null pointer.
-        IntPtr tmp = Marshal.StringToHGlobalAnsi(Source);
-        this.P = tmp;
+        this.P = Marshal.StringToHGlobalAnsi(Source);
         this.CString = ((sbyte*)(this.P.ToPointer()));
     }
     
