@@ -45,7 +45,7 @@ internal class GlobalFunctions {
     /// Sets the Mask bits when State is true and clears them otherwise. All other bits stay as they
     /// were. Example: flag 0x5, mask 0x4, State false gives 0x1.
     /// </summary>
-    unsafe internal static void ToggleFlag(uint* Flag, uint Mask, [MarshalAs(UnmanagedType.U1)] bool State) {
+    unsafe internal static void ToggleFlag(uint* Flag, uint Mask, bool State) {
         if (State) {
             (*Flag) = ((*Flag) | Mask);
         }
@@ -58,42 +58,41 @@ internal class GlobalFunctions {
     /// When Achtung is true, the system Hand sound plays before the message goes to channel 4. The
     /// sibling methods differ only in the channel byte.
     /// </summary>
-    internal static void DebugPrintChannel4(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
+    internal static void DebugPrintChannel4(string Message, bool Achtung) {
         if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(4, ref Message);
     }
     
-    internal static void DebugPrintChannel3(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
+    internal static void DebugPrintChannel3(string Message, bool Achtung) {
         if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(3, ref Message);
     }
     
-    internal static void DebugPrintChannel2(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
+    internal static void DebugPrintChannel2(string Message, bool Achtung) {
         if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(2, ref Message);
     }
     
-    internal static void DebugPrintChannel5(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
+    internal static void DebugPrintChannel5(string Message, bool Achtung) {
         if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(5, ref Message);
     }
     
-    internal static void DebugPrintChannel6(string Message, [MarshalAs(UnmanagedType.U1)] bool Achtung) {
+    internal static void DebugPrintChannel6(string Message, bool Achtung) {
         if (Achtung) {
             SystemSounds.Hand.Play();
         }
         GlobalFunctions.DebugDump(6, ref Message);
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag1(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 1) 
@@ -106,7 +105,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag2(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 2) 
@@ -119,7 +117,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag4(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 4) 
@@ -132,7 +129,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag8(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 8) 
@@ -145,7 +141,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag16(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 16) 
@@ -158,7 +153,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag32(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 32) 
@@ -171,7 +165,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool Has3DFlag64(BatchRefData._3DData* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 28))) & 64) 
@@ -184,7 +177,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasExtraFlag1(BatchRefData._Extra* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 20))) & 1) 
@@ -197,7 +189,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasExtraFlag2(BatchRefData._Extra* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 20))) & 2) 
@@ -210,7 +201,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasExtraFlag4(BatchRefData._Extra* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 20))) & 4) 
@@ -223,7 +213,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasExtraFlag8(BatchRefData._Extra* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 20))) & 8) 
@@ -236,7 +225,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasExtraFlag16(BatchRefData._Extra* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 20))) & 16) 
@@ -249,7 +237,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasOwnershipFlag1(BatchRefData._Ownership* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 12))) & 1) 
@@ -262,7 +249,6 @@ internal class GlobalFunctions {
         return Result;
     }
     
-    [return: MarshalAs(UnmanagedType.U1)]
     unsafe internal static bool HasOwnershipFlag2(BatchRefData._Ownership* t) {
         bool Result = false;
         if ((((*((int*)(((byte*)(t)) + 12))) & 2) 
@@ -336,7 +322,7 @@ internal partial class CSEListViewIntSorter : CSEListViewSorter, System.Collecti
     
     private bool Hex;
     
-    public CSEListViewIntSorter(int Index, SortOrder Order, [MarshalAs(UnmanagedType.U1)] bool Hex) : 
+    public CSEListViewIntSorter(int Index, SortOrder Order, bool Hex) : 
             base(Index, Order) {
         this.Hex = Hex;
     }
@@ -429,7 +415,7 @@ internal class CStringWrapper : IDisposable {
     /// Both paths release the same unmanaged block. The managed and unmanaged cases need no
     /// different handling here.
     /// </summary>
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         if (disposing) {
             this.Destroy();
         }
@@ -496,7 +482,6 @@ public abstract class BatchEditor {
 
     protected abstract void Cleanup();
 
-    [return: MarshalAs(UnmanagedType.U1)]
     protected abstract bool ScrubData();
 
     /// <summary>
