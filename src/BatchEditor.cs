@@ -318,7 +318,7 @@ internal class CSEListViewStringSorter : CSEListViewSorter, System.Collections.I
     }
 }
 
-internal partial class CSEListViewIntSorter : CSEListViewSorter, System.Collections.IComparer {
+internal class CSEListViewIntSorter : CSEListViewSorter, System.Collections.IComparer {
     
     private bool Hex;
     
@@ -441,7 +441,7 @@ internal class CSEGeneralException : System.Exception {
     }
 }
 
-internal partial class ImageResourceManager {
+internal class ImageResourceManager {
     
     private System.Resources.ResourceManager Manager;
 
